@@ -78,6 +78,14 @@ namespace BribeVel.Tests
             Assert.Equal(1, exitCode);
             Assert.Contains("Parsing error: File is not allowed as an identifier", output);
 
+            (exitCode, output) = Compile(new[] { Source("Escaped.cs", "class Escaped { bool Exists() { return System.IO.@File.Exists(\"x\"); } }") }, rejectShadyCode: true);
+            Assert.Equal(1, exitCode);
+            Assert.Contains("Parsing error: File is not allowed as an identifier", output);
+
+            (exitCode, output) = Compile(new[] { Source("Reflected.cs", "class Reflected { object Exists() { return System.Type.GetType(\"System.IO.File\").GetMethod(\"Exists\").Invoke(null, new object[] { \"x\" }); } }") }, rejectShadyCode: true);
+            Assert.Equal(1, exitCode);
+            Assert.Contains("Parsing error: GetType is not allowed as an identifier", output);
+
             (exitCode, output) = Compile(externAlias, rejectShadyCode: true);
             Assert.Equal(1, exitCode);
             Assert.Contains("Parsing error: External code is not allowed", output);

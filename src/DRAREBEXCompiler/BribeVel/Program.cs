@@ -169,7 +169,7 @@ namespace BribeVel
 
             foreach (var identifier in identifiers)
             {
-                string identifierText = identifier.Identifier.Text;
+                string identifierText = identifier.Identifier.ValueText;
 
                 switch (identifierText)
                 {
@@ -184,6 +184,11 @@ namespace BribeVel
                     case "InteropServices":
                     case "Application":
                     case "Diagnostics":
+                    case "GetType":
+                    case "GetTypes":
+                    case "Module":
+                    case "Activator":
+                    case "AppDomain":
                         {
                             throw new Exception(identifierText + " is not allowed as an identifier");
                         }
