@@ -158,9 +158,9 @@ namespace BribeVel
             var root = tree.GetRoot();
             var descendants = root.DescendantNodes();
 
-            var externAccessors = descendants.OfType<ExternAliasDirectiveSyntax>();
+            var externAliases = descendants.OfType<ExternAliasDirectiveSyntax>();
 
-            if (externAccessors.Any())
+            if (externAliases.Any())
             {
                 throw new Exception("External code is not allowed");
             }
@@ -198,8 +198,8 @@ namespace BribeVel
 
         private static void AppendDiagnostic(StringBuilder sb, Diagnostic diag)
         {
-            var lineSource = diag.Location.GetMappedLineSpan();
-            var lineSrc = lineSource.StartLinePosition;
+            var lineSpan = diag.Location.GetMappedLineSpan();
+            var startPosition = lineSpan.StartLinePosition;
 
             string sourceFile = diag.Location.SourceTree is not null ? diag.Location.SourceTree.FilePath : "UNKNOWN FILE";
 
@@ -212,7 +212,7 @@ namespace BribeVel
 
             sb.Append(diag.GetMessage());
             sb.Append(" at ");
-            sb.Append(lineSrc);
+            sb.Append(startPosition);
             sb.AppendLine();
         }
     }
